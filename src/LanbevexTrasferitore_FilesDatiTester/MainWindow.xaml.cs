@@ -364,8 +364,8 @@ namespace FileManager
                         originFileList.Add(file.Name, file.Extension);
                     }
 
-                    string datefilename1 = "yyyy-MM-ddTHH:mm:ss.fffffff";
-                    string datefilename2 = "ddMMyyyy_HHmmss";
+                    string isoDateFormat = "yyyy-MM-ddTHH:mm:ss.fffffff";
+                    string compactDateFormat = "ddMMyyyy_HHmmss";
                     var unpickedFiles = fileList.
                         Where(x => x.Name.Contains("OdA")).
                         Where(x => x.Name.Substring(x.Name.Length - x.Extension.Length - 11, 1) == " ").
@@ -384,8 +384,8 @@ namespace FileManager
                             foreach (FileInfo unpickedFile in fileDuplicated)
                             {
                                 DateTime unpickedFileDate = unpickedFile.Name.Contains("Z_OdA") ?
-                                DateTime.ParseExact(unpickedFile.Name.Substring(0, 19).Replace('_', ':') + "." + unpickedFile.Name.Substring(20, 7), datefilename1, System.Globalization.CultureInfo.InvariantCulture) :
-                                DateTime.ParseExact(unpickedFile.Name.Substring(0, 15), datefilename2, System.Globalization.CultureInfo.InvariantCulture);
+                                DateTime.ParseExact(unpickedFile.Name.Substring(0, 19).Replace('_', ':') + "." + unpickedFile.Name.Substring(20, 7), isoDateFormat, System.Globalization.CultureInfo.InvariantCulture) :
+                                DateTime.ParseExact(unpickedFile.Name.Substring(0, 15), compactDateFormat, System.Globalization.CultureInfo.InvariantCulture);
                                 nameKeyDict.Add(unpickedFile.Name, unpickedFileDate);
                             }
                             if (nameKeyDict.Any())
@@ -417,11 +417,11 @@ namespace FileManager
                                 {
                                     Dictionary<string, DateTime> datesDictionary = new Dictionary<string, DateTime>();
                                     DateTime originFileDate = name.Contains("Z_OdA") ?
-                                        DateTime.ParseExact(name.Substring(0, 19).Replace('_', ':') + "." + name.Substring(20, 7), datefilename1, System.Globalization.CultureInfo.InvariantCulture) :
-                                        DateTime.ParseExact(name.Substring(0, 15), datefilename2, System.Globalization.CultureInfo.InvariantCulture);
+                                        DateTime.ParseExact(name.Substring(0, 19).Replace('_', ':') + "." + name.Substring(20, 7), isoDateFormat, System.Globalization.CultureInfo.InvariantCulture) :
+                                        DateTime.ParseExact(name.Substring(0, 15), compactDateFormat, System.Globalization.CultureInfo.InvariantCulture);
                                     DateTime destinationFileDate = destinationFilename.Contains("Z_OdA") ?
-                                        DateTime.ParseExact(destinationFilename.Substring(0, 19).Replace('_', ':') + "." + destinationFilename.Substring(20, 7), datefilename1, System.Globalization.CultureInfo.InvariantCulture) :
-                                        DateTime.ParseExact(destinationFilename.Substring(0, 15), datefilename2, System.Globalization.CultureInfo.InvariantCulture);
+                                        DateTime.ParseExact(destinationFilename.Substring(0, 19).Replace('_', ':') + "." + destinationFilename.Substring(20, 7), isoDateFormat, System.Globalization.CultureInfo.InvariantCulture) :
+                                        DateTime.ParseExact(destinationFilename.Substring(0, 15), compactDateFormat, System.Globalization.CultureInfo.InvariantCulture);
                                     datesDictionary.Add(name, originFileDate);
                                     datesDictionary.Add(destinationFilename, destinationFileDate);
                                     string lastDate = datesDictionary.OrderByDescending(x => x.Value).Select(x => x.Key).FirstOrDefault() ?? string.Empty;

@@ -424,8 +424,8 @@ namespace FileManager
                                         DateTime.ParseExact(destinationFilename.Substring(0, 15), compactDateFormat, System.Globalization.CultureInfo.InvariantCulture);
                                     datesDictionary.Add(name, originFileDate);
                                     datesDictionary.Add(destinationFilename, destinationFileDate);
-                                    string lastDate = datesDictionary.OrderByDescending(x => x.Value).Select(x => x.Key).FirstOrDefault() ?? string.Empty;
-                                    if (lastDate == name)
+                                    string newestFileName = datesDictionary.OrderByDescending(x => x.Value).Select(x => x.Key).FirstOrDefault() ?? string.Empty;
+                                    if (newestFileName == name)
                                     {
                                         File.Delete(Path.Combine(this.DestinationFolderTextbox.Text, destinationFilename));
                                         if (File.Exists(destinationFilePath))
